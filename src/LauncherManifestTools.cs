@@ -582,7 +582,7 @@ public partial class LauncherManifestTools {
 			if (endIndex >= fileData.Length)
 				endIndex = fileData.Length - 1;
 			
-			int findRet = LauncherManifestTools.findMatchU(fileData,startIndex,endIndex,checkData);
+			int findRet = LauncherManifestTools.findMatch(fileData,startIndex,endIndex,checkData);
 			if (findRet != -1) {
 				if (findRet == startIndex) {
 					logTo.Log ("Found range from " + startIndex + " to " + endIndex + " at offset " + findRet);

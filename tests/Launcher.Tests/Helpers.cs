@@ -1,0 +1,117 @@
+using System;
+using System.Diagnostics;
+using System.IO;
+using System.Text;
+using System.Threading;
+using Xunit;
+
+// A user's machine and the game's web server: stubs/site's files in a folder of the test's own,
+// reached by file:// URLs, and a home folder for the launcher's settings.
+public class Site
+{
+    public static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
+    public readonly string Dir = NewFolder();
+    public readonly string Home = NewFolder();
+    public string Games { get { return Home + "/games"; } }
+    public string AssetsUrl { get { return "file://" + Dir + "/v#/launcherpayloads/__PLATFORM__/"; } }
+
+    public Site()
+    {
+        Directory.CreateDirectory(Games);
+        foreach (string file in Directory.GetFiles(Repo + "/stubs/site", "*.txt"))
+            File.Copy(file, Dir + "/" + Path.GetFileName(file));
+    }
+
+    public static string NewFolder()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "launcher-test-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        return dir;
+    }
+
+    static string FindRepo(string dir)
+    {
+        return Directory.Exists(dir + "/stubs/site") ? dir : FindRepo(Path.GetDirectoryName(dir.TrimEnd('/')));
+    }
+
+    public void Write(string name, string text)
+    {
+        File.WriteAllText(Dir + "/" + name, text);
+    }
+
+    public LauncherRun Start(params string[] args)
+    {
+        return StartOn(null, args);
+    }
+
+    // platform: the RuntimePlatform that the stand-in player reports, null for LinuxPlayer.
+    public LauncherRun StartOn(string platform, params string[] args)
+    {
+        string[] urls = { "-newsurl", "file://" + Dir + "/welcome.txt", "-launcherversionurl", "file://" + Dir + "/launcherversion.txt",
+            "-fileversionurl", "file://" + Dir + "/fileversion.txt", "-assetsurldir", AssetsUrl };
+        string[] all = new string[urls.Length + args.Length];
+        urls.CopyTo(all, 0);
+        args.CopyTo(all, urls.Length);
+        return new LauncherRun(Home, platform, all);
+    }
+}
+
+// example/LauncherScene started as a child process: its screen read from standard output, lines
+// typed at its standard input.
+public class LauncherRun : IDisposable
+{
+    readonly Process process = new Process();
+    readonly StringBuilder output = new StringBuilder();
+    readonly StringBuilder log = new StringBuilder();
+    int seen;
+
+    public LauncherRun(string home, string platform, string[] args)
+    {
+        process.StartInfo.FileName = "mono";
+        process.StartInfo.Arguments = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "LauncherScene.exe") + " \"" + string.Join("\" \"", args) + "\"";
+        process.StartInfo.UseShellExecute = false;
+        process.StartInfo.RedirectStandardInput = true;
+        process.StartInfo.RedirectStandardOutput = true;
+        process.StartInfo.RedirectStandardError = true;
+        process.StartInfo.EnvironmentVariables["HOME"] = home;
+        process.StartInfo.EnvironmentVariables.Remove("XDG_DATA_HOME");
+        if (platform != null) process.StartInfo.EnvironmentVariables["UNITY_PLATFORM"] = platform;
+        process.OutputDataReceived += (sender, e) => { lock (output) output.Append(e.Data).Append('\n'); };
+        process.ErrorDataReceived += (sender, e) => { lock (log) log.Append(e.Data).Append('\n'); };
+        process.Start();
+        process.BeginOutputReadLine();
+        process.BeginErrorReadLine();
+    }
+
+    public string Screen
+    {
+        get { lock (output) return output.ToString(); }
+    }
+
+    // Waits until the text stands in what the launcher printed after the last text waited for.
+    public void WaitFor(string text)
+    {
+        for (int waited = 0; waited < 30000; waited += 20)
+        {
+            int at = Screen.IndexOf(text, seen, StringComparison.Ordinal);
+            if (at >= 0)
+            {
+                seen = at + text.Length;
+                return;
+            }
+            Thread.Sleep(20);
+        }
+        Assert.Fail("Not shown: " + text + "\nScreen:\n" + Screen.Substring(seen) + "\nLog:\n" + log);
+    }
+
+    public void Type(params string[] lines)
+    {
+        foreach (string line in lines) process.StandardInput.WriteLine(line);
+        process.StandardInput.Flush();
+    }
+
+    public void Dispose()
+    {
+        if (!process.HasExited) process.Kill();
+    }
+}
