@@ -140,6 +140,11 @@ public class LauncherManifestChunk {
         // 9.0e15) come back rounded before AsLong or AsInt truncates them.
         UncompressedChecksum = data.Get("UncompressedChecksum").AsString();
         CompressedChecksum = data.Get("CompressedChecksum").AsString();
+        JSONData oldVersions = data.Get("OldVersions");
+        foreach (string oldFile in oldVersions.Keys())
+        {
+            PreviousChunkLocations[oldFile] = oldVersions.Get(oldFile).AsLong();
+        }
         // Reset on every load so a chunk never starts out with an offset left over from a previous
         // run; -1 is the unset value.
         LocalChunkOffset = -1;

@@ -142,8 +142,11 @@ public class LauncherUtils {
 					lookIdx++;
 					if (lookIdx == bytesToLookFor.Length)
 						return retIdx;
-				} else {
+				} else if (lookIdx > 0) {
+					// go on from the byte after the one where the partial match began
 					lookIdx = 0;
+					curStreamOffset = retIdx;
+					fileToSearch.Seek (retIdx + 1, SeekOrigin.Begin);
 				}
 			}
 

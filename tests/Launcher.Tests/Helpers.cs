@@ -5,14 +5,15 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
-// A user's machine and the game's web server: stubs/site's files in a folder of the test's own,
-// reached by file:// URLs, and a home folder for the launcher's settings.
+// A user's machine and the game's web server: stubs/site's files and a payload of stubs/game in a
+// folder of the test's own, reached by file:// URLs, and a home folder for the launcher's settings.
 public class Site
 {
     public static readonly string Repo = FindRepo(AppDomain.CurrentDomain.BaseDirectory);
     public readonly string Dir = NewFolder();
     public readonly string Home = NewFolder();
     public string Games { get { return Home + "/games"; } }
+    public string Payload { get { return Dir + "/v1/launcherpayloads/MacPlayer.app"; } }
     public string AssetsUrl { get { return "file://" + Dir + "/v#/launcherpayloads/__PLATFORM__/"; } }
 
     public Site()
@@ -20,6 +21,7 @@ public class Site
         Directory.CreateDirectory(Games);
         foreach (string file in Directory.GetFiles(Repo + "/stubs/site", "*.txt"))
             File.Copy(file, Dir + "/" + Path.GetFileName(file));
+        Assert.False(BuildPayload.Build(Repo + "/stubs/game", Payload, null, 1024 * 1024).HasLoggedErrors());
     }
 
     public static string NewFolder()
