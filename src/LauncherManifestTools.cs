@@ -189,7 +189,7 @@ public partial class LauncherManifestTools {
 				return false;
 			}
 			Directory.CreateDirectory (Path.GetDirectoryName (outFilename));
-			using (Stream fileOut = File.OpenWrite (outFilename)) {
+			using (Stream fileOut = File.Create (outFilename)) {
 				for (int i = 0; i < chunkInfo.Count && hasSucceeded; i++) {
 					LauncherManifestChunk chunk = chunkInfo [i];
 					string chunkFileUrl = chunksBaseUrl + originalFilename + "." + i.ToString ("D4") + ".dat";

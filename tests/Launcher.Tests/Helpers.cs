@@ -1,6 +1,8 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Net;
+using System.Net.Sockets;
 using System.Text;
 using System.Threading;
 using Xunit;
@@ -115,5 +117,50 @@ public class LauncherRun : IDisposable
     public void Dispose()
     {
         if (!process.HasExited) process.Kill();
+    }
+}
+
+// A web server on 127.0.0.1 for a site's folder: a missing file is a 404, and a request for a chunk
+// file waits until the server is disposed.
+public class SlowServer : IDisposable
+{
+    readonly HttpListener listener = new HttpListener();
+    readonly ManualResetEvent release = new ManualResetEvent(false);
+    public readonly string Url;
+
+    public SlowServer(string dir)
+    {
+        TcpListener free = new TcpListener(IPAddress.Loopback, 0);
+        free.Start();
+        Url = "http://127.0.0.1:" + ((IPEndPoint)free.LocalEndpoint).Port + "/";
+        free.Stop();
+        listener.Prefixes.Add(Url);
+        listener.Start();
+        new Thread(() =>
+        {
+            while (listener.IsListening)
+            {
+                HttpListenerContext context = listener.GetContext();
+                ThreadPool.QueueUserWorkItem(state => Serve(context, dir + context.Request.Url.AbsolutePath));
+            }
+        }) { IsBackground = true }.Start();
+    }
+
+    void Serve(HttpListenerContext context, string file)
+    {
+        if (file.EndsWith(".dat")) release.WaitOne(60000);
+        if (File.Exists(file))
+        {
+            byte[] body = File.ReadAllBytes(file);
+            context.Response.OutputStream.Write(body, 0, body.Length);
+        }
+        else context.Response.StatusCode = 404;
+        context.Response.Close();
+    }
+
+    public void Dispose()
+    {
+        release.Set();
+        listener.Close();
     }
 }
