@@ -527,6 +527,9 @@ public class Launcher : MonoBehaviour
 
         if (GUILayout.Button("Yes, Delete!"))
         {
+            Directory.Delete(LauncherSettings.Instance.LocalAppDir, true);
+            // Forgetting the checksum makes the next start check and download the files again.
+            LauncherSettings.Instance.LastHandledManifestChecksum = string.Empty;
             // Setting the fatal message replaces the whole UI with that message from then on.
             Logger.FatalErrorMessage = "Deleted " + LauncherSettings.Instance.LocalAppDir + ". You will also need to delete this launcher program!";
         }

@@ -50,12 +50,11 @@ public class Logger : MonoBehaviour
 
     public static void Log(string msg)
     {
-        // In loud debug mode, log as an error so it stands out; otherwise as a normal log line
+        // In loud debug mode, log as a warning so it stands out; otherwise as a normal log line
         if (Instance && IsLoudDebug)
         {
-            // In loud debug mode every message goes through LogCallback as an error and so also
-            // replaces the fatal error message.
-            Debug.LogError(Time.realtimeSinceStartup + " " + msg); // Log with Time.realtimeSinceStartup, so we know at what step in the install process we are at.
+            // A warning, not an error, so that LogCallback leaves the fatal error message alone.
+            Debug.LogWarning(Time.realtimeSinceStartup + " " + msg); // Log with Time.realtimeSinceStartup, so we know at what step in the install process we are at.
         }
         else
         {

@@ -58,6 +58,13 @@ public class Site
         args.CopyTo(all, urls.Length);
         return new LauncherRun(Home, platform, all);
     }
+
+    public static bool IsExecutable(string file)
+    {
+        Process test = Process.Start("test", "-x " + file);
+        test.WaitForExit();
+        return test.ExitCode == 0;
+    }
 }
 
 // example/LauncherScene started as a child process: its screen read from standard output, lines
@@ -112,6 +119,17 @@ public class LauncherRun : IDisposable
     {
         foreach (string line in lines) process.StandardInput.WriteLine(line);
         process.StandardInput.Flush();
+    }
+
+    public void Interrupt()
+    {
+        Process.Start("kill", "-INT " + process.Id).WaitForExit();
+    }
+
+    public void Exited()
+    {
+        Assert.True(process.WaitForExit(30000), "Still running. Screen:\n" + Screen);
+        process.WaitForExit();
     }
 
     public void Dispose()

@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-// Job 1: the start-up checks.
+// Jobs 1, 6 and 9: the start-up checks, the out-of-date launcher and logging.
 public class StartupTests
 {
     [Fact]
@@ -32,6 +32,34 @@ public class StartupTests
         using (LauncherRun run = site.Start("-fileversion", "1"))
         {
             run.WaitFor("Could not download launcher version file! File is empty");
+        }
+    }
+
+    [Fact]
+    public void OutOfDateLauncherGoesToTheWebsiteAndQuits()
+    {
+        Site site = new Site();
+        site.Write("launcherversion.txt", "4");
+        using (LauncherRun run = site.StartOn("OSXPlayer"))
+        {
+            run.WaitFor("This is version 5 but you need version 4.");
+            run.Type("Go To Website And Quit");
+            run.WaitFor("Opening URL: http://www.game.example/game/play-now");
+            run.Exited();
+        }
+    }
+
+    [Fact]
+    public void ErrorsOnTheMainThreadBecomeTheMessageButDebugLinesDoNot()
+    {
+        Site site = new Site();
+        using (LauncherRun run = site.Start("-saveto", site.Games, "-debug"))
+        {
+            run.WaitFor("All done!");
+            Assert.True(File.Exists(site.Games + "/MacPlayer.app/Contents/Data.txt"));
+            Directory.Delete(site.Games + "/MacPlayer.app", true);
+            run.Type("Options...", "Uninstall Game...", "Yes, Delete!");
+            run.WaitFor("DirectoryNotFoundException: Could not find a part of the path");
         }
     }
 }
