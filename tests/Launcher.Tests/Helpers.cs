@@ -156,10 +156,17 @@ public class SlowServer : IDisposable
         listener.Start();
         new Thread(() =>
         {
-            while (listener.IsListening)
+            try
             {
-                HttpListenerContext context = listener.GetContext();
-                ThreadPool.QueueUserWorkItem(state => Serve(context, dir + context.Request.Url.AbsolutePath));
+                while (true)
+                {
+                    HttpListenerContext context = listener.GetContext();
+                    ThreadPool.QueueUserWorkItem(state => Serve(context, dir + context.Request.Url.AbsolutePath));
+                }
+            }
+            catch (HttpListenerException)
+            {
+                // closed by Dispose
             }
         }) { IsBackground = true }.Start();
     }
@@ -167,13 +174,20 @@ public class SlowServer : IDisposable
     void Serve(HttpListenerContext context, string file)
     {
         if (file.EndsWith(".dat")) release.WaitOne(60000);
-        if (File.Exists(file))
+        try
         {
-            byte[] body = File.ReadAllBytes(file);
-            context.Response.OutputStream.Write(body, 0, body.Length);
+            if (File.Exists(file))
+            {
+                byte[] body = File.ReadAllBytes(file);
+                context.Response.OutputStream.Write(body, 0, body.Length);
+            }
+            else context.Response.StatusCode = 404;
+            context.Response.Close();
         }
-        else context.Response.StatusCode = 404;
-        context.Response.Close();
+        catch (Exception)
+        {
+            // the launcher that asked is gone, or the server was disposed
+        }
     }
 
     public void Dispose()
