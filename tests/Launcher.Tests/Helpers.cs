@@ -7,6 +7,9 @@ using System.Text;
 using System.Threading;
 using Xunit;
 
+// The launcher runs that the tests start are timed by what they print: one test at a time.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 // A user's machine and the game's web server: stubs/site's files and a payload of stubs/game in a
 // folder of the test's own, reached by file:// URLs, and a home folder for the launcher's settings.
 public class Site
@@ -128,7 +131,7 @@ public class LauncherRun : IDisposable
 
     public void Exited()
     {
-        Assert.True(process.WaitForExit(30000), "Still running. Screen:\n" + Screen);
+        Assert.True(process.WaitForExit(30000), "Still running. Screen:\n" + Screen + "\nLog:\n" + log);
         process.WaitForExit();
     }
 
