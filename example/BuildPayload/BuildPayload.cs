@@ -20,13 +20,14 @@ public static class BuildPayload
     {
         buildDir = LauncherUtils.SanitizeDir(buildDir);
         outputDir = LauncherUtils.SanitizeDir(outputDir);
+        if (previousBuildDir != null) previousBuildDir = LauncherUtils.SanitizeDir(previousBuildDir);
         WorkTask log = new WorkTask();
         List<LauncherManifestEntry> entries = new List<LauncherManifestEntry>();
         LauncherManifestTools.ChunkDirectory(buildDir, previousBuildDir, outputDir, chunkSize, log, ref entries);
         if (previousBuildDir != null)
         {
             foreach (LauncherManifestEntry entry in entries)
-                LauncherManifestTools.FindPreviousFileChunks(buildDir, LauncherUtils.SanitizeDir(previousBuildDir), entry, log);
+                LauncherManifestTools.FindPreviousFileChunks(buildDir, previousBuildDir, entry, log);
         }
         LauncherManifest manifest = new LauncherManifest();
         manifest.Datestamp = DateTime.Now.ToString("yyyyMMddHHmmss");
