@@ -33,6 +33,7 @@ public struct JSONData {
 				#if !NO_UNITY
 				Debug.LogError("Can't transform '"+((string)o)+"' to an int");
 				#endif
+				i = defaultValue;
 			}
 			return i;
 		}
@@ -55,6 +56,7 @@ public struct JSONData {
 				#if !NO_UNITY
 				Debug.LogError("Can't transform '"+((string)o)+"' to a long");
 				#endif
+				i = defaultValue;
 			}
 			return i;
 		}
@@ -77,7 +79,7 @@ public struct JSONData {
 		}
 		else if (o.GetType() == typeof(string) && !o.ToString().Equals(string.Empty)) {
 			try {
-				return Double.Parse((string)o);
+				return Double.Parse((string)o, System.Globalization.CultureInfo.InvariantCulture);
 			} catch (FormatException) {
 				#if !NO_UNITY
 				Debug.LogError("Not a valid double: "+o.ToString());
@@ -117,7 +119,8 @@ public struct JSONData {
 			return ((int)o) == 0?false:true;
 		}
 		else if (o.GetType() == typeof(string)) {
-			return Boolean.Parse((string)o);
+			bool b;
+			return Boolean.TryParse((string)o, out b) ? b : defaultValue;
 		}
 
 		return defaultValue;
@@ -243,11 +246,16 @@ public struct JSONData {
 					  case '\r': sb.Append("\\r"); break;
 					  case '\n': sb.Append("\\n"); break;
 					  case '"':
+					  case '\\':
 						sb.Append('\\');
 						sb.Append(theString[i]);
 						break;
 					  default:
-						sb.Append(theString[i]);
+						if (theString[i] < ' ') {
+							sb.Append("\\u").Append(((int)theString[i]).ToString("x4"));
+						} else {
+							sb.Append(theString[i]);
+						}
 						break;
 					}
 				}
@@ -262,7 +270,7 @@ public struct JSONData {
 				}
 			}
 			else {
-				sb.Append(o);
+				sb.Append(Convert.ToString(o, System.Globalization.CultureInfo.InvariantCulture));
 			}
 		}
 	}
@@ -463,12 +471,14 @@ public struct JSONData {
 			//number value
 			if (("0123456789-").IndexOf(input[pos]) != -1) {
 				int startPos = pos;
-				while (pos < input.Length && ("0123456789-.").IndexOf(input[pos]) != -1) {
+				while (pos < input.Length && ("0123456789-.eE+").IndexOf(input[pos]) != -1) {
 		            pos ++;
 				}
 				char[] tmp = new char[pos-startPos];
 				Array.Copy(input, startPos, tmp, 0, pos-startPos);
-				numberValue = Double.Parse(new string(tmp), System.Globalization.CultureInfo.InvariantCulture);
+				if (!Double.TryParse(new string(tmp), System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out numberValue)) {
+					return Token.None;
+				}
 				return Token.Number;
 			}
 			
@@ -507,11 +517,11 @@ public struct JSONData {
 	                        case 'r':   pos += 2; stringValue += '\r'; break;
 	                        case 't':   pos += 2; stringValue += '\t'; break;
 	                        case 'u':
-						        if (pos + 5 <= input.Length) {
+						        if (pos + 6 <= input.Length) {
 									char[] tmp = new char[4];
 									Array.Copy(input, pos+2, tmp, 0, 4);
 									uint utf32 = UInt32.Parse(new string(tmp), System.Globalization.NumberStyles.HexNumber);
-									stringValue += char.ConvertFromUtf32((int)utf32);
+									stringValue += (char)utf32;
 									pos += 6;
 						        } else {
 									stringValue += input[pos++];

@@ -35,7 +35,7 @@ public class LauncherManifest {
             sw.WriteLine("{");
             sw.WriteLine("  \"Datestamp\":\"" + Datestamp + "\",");
             sw.WriteLine("  \"FormatVersion\":1.1,");
-            sw.WriteLine("  \"Description\":\"" + ManifestDescription + "\",");
+            sw.WriteLine("  \"Description\":" + new JSONData(ManifestDescription ?? string.Empty) + ",");
             sw.WriteLine("  \"Entries\": [");
             bool first = true;
             foreach (var data in Content) {
@@ -48,7 +48,7 @@ public class LauncherManifest {
                 else {
                     sw.WriteLine("    ,{");
                 }
-                sw.WriteLine("      \"AssetName\":\"" + data.AssetName + "\",");
+                sw.WriteLine("      \"AssetName\":" + new JSONData(data.AssetName) + ",");
                 sw.WriteLine("      \"UncompressedSize\":" + data.UncompressedSize + ",");
                 sw.WriteLine("      \"CompressedSize\":" + data.CompressedSize + ",");
                 sw.WriteLine("      \"Timestamp\":\"" + data.Timestamp + "\",");

@@ -45,7 +45,7 @@ public partial class LauncherManifestTools {
 						string curOutFilename = outDir + filename + "." + curChunk.ToString ("D4") + ".dat";
 						Directory.CreateDirectory (Path.GetDirectoryName (curOutFilename));
 						LauncherManifestChunk chunk = new LauncherManifestChunk ();
-						chunk.Offset = (int)curOffset;
+						chunk.Offset = curOffset;
 						chunk.UncompressedSize = read;
 						chunk.UncompressedChecksum = checksum;
 						chunk.CompressedSize = LauncherUtils.Compress (curOutFilename, bytes, read);
@@ -97,7 +97,7 @@ public partial class LauncherManifestTools {
 					const int searchRadius = 10485760; // 10 mb (in bytes)
 
 					long startIndex = Math.Max (0, chunk.Offset - searchRadius);
-					long endIndex = startIndex + chunk.UncompressedSize + searchRadius;
+					long endIndex = chunk.Offset + chunk.UncompressedSize + searchRadius;
 
 					long foundBytePos = LauncherUtils.FindBytesInFile (fileOldMem, chunkBytes, startIndex, endIndex);
 					if (foundBytePos > -1) {
@@ -129,7 +129,7 @@ public partial class LauncherManifestTools {
 
 			entry.AssetName = curFile.Remove (0, baseInDir.Length);
 			FileInfo fileInfo = new FileInfo (curFile);
-			entry.UncompressedSize = (int)fileInfo.Length;
+			entry.UncompressedSize = fileInfo.Length;
 			entry.Timestamp = fileInfo.LastWriteTime.ToString ("yyyyMMddHHmmssffff");
 			entry.Checksum = LauncherUtils.Checksum (curFile);
 
@@ -329,12 +329,12 @@ public partial class LauncherManifestTools {
 		if (foundChunks == 0 || !File.Exists (localFilePath))
 			return DownloadFileNew (manifestEntry.Chunks, chunksBaseUrl, outDir, manifestEntry.AssetName, logTo);
 
+		string localFileTempPath = localFilePath + ".TMP";
 		try {
 			WebClient webClient = new WebClient ();
 			bool hasSucceeded = true;
 
 			// first move our old file out of the way, so we can preserve unchecksummed data while recreating the full file
-			string localFileTempPath = localFilePath + ".TMP";
 			if (File.Exists (localFileTempPath))
 				File.Delete (localFileTempPath);
 			File.Move (localFilePath, localFileTempPath);
@@ -359,6 +359,9 @@ public partial class LauncherManifestTools {
 								if (checksum == chunk.UncompressedChecksum) {
 									fileNewDest.Write (buffer, 0, chunk.UncompressedSize);
 									logTo.Log ("Reused existing chunk #" + i + " of " + localFilePath);
+								} else {
+									logTo.Error ("Checksum invalid for chunk #" + i + " of local file " + localFileTempPath, false);
+									hasSucceeded = false;
 								}
 							}
 						} else {
@@ -398,10 +401,18 @@ public partial class LauncherManifestTools {
 			errorText += " (status: " + e.Status.ToString () + ")";
 
 			logTo.Error ("Could not download " + manifestEntry.AssetName + ": " + errorText, IsRecoverableWebExceptionStatus (e.Status));
+			if (File.Exists (localFileTempPath)) {
+				File.Delete (localFilePath);
+				File.Move (localFileTempPath, localFilePath);
+			}
 			return false;
 		}
 		catch (Exception e) {
 			logTo.Error ("Could not download " + manifestEntry.AssetName + ": " + e.Message, false);
+			if (File.Exists (localFileTempPath)) {
+				File.Delete (localFilePath);
+				File.Move (localFileTempPath, localFilePath);
+			}
 			return false;
 		}
 	}

@@ -268,7 +268,7 @@ public class LauncherSettings : MonoBehaviour
                         {
                             this.passThruArguments += " ";
                         }
-                        this.passThruArguments += "-saveto " + this.dataPath;
+                        this.passThruArguments += this.dataPath.Contains(" ") ? "-saveto \"" + this.dataPath + "\"" : "-saveto " + this.dataPath;
 
                         this.promptForDir = false;
                         break;

@@ -96,6 +96,11 @@ public class PlayerPrefsEx {
 	
 	public static void SetString(string key, string val) {
 		if (IsUsingAlternateSaveFormat) {
+			if (!isLoaded) {
+				LoadPrefsFile();
+				isLoaded = true;
+			}
+			
 			if (!strings.ContainsKey(key) || strings[key] != val) {
 				strings[key] = val;
 				isDirty = true;
@@ -106,6 +111,11 @@ public class PlayerPrefsEx {
 	}
 	public static void SetInt(string key, int val) {
 		if (IsUsingAlternateSaveFormat) {
+			if (!isLoaded) {
+				LoadPrefsFile();
+				isLoaded = true;
+			}
+			
 			if (!ints.ContainsKey(key) || ints[key] != val) {
 				ints[key] = val;
 				isDirty = true;
@@ -116,6 +126,11 @@ public class PlayerPrefsEx {
 	}
 	public static void SetFloat(string key, float val) {
 		if (IsUsingAlternateSaveFormat) {
+			if (!isLoaded) {
+				LoadPrefsFile();
+				isLoaded = true;
+			}
+			
 			if (!floats.ContainsKey(key) || floats[key] != val) {
 				floats[key] = val;
 				isDirty = true;

@@ -18,8 +18,13 @@ public class WWWDownloader {
 	}
 	
 	private void DoDownload() {
-		if (url == null || url == string.Empty)
+		if (url == null || url == string.Empty) {
+			text = string.Empty;
+			error = "No URL to download";
+			isError = true;
+			isDone = true;
 			return;
+		}
 		try {
 			text = LauncherUtils.DownloadString(webClient,url);
 			error = string.Empty;

@@ -5,11 +5,17 @@ using Xunit;
 // Job 3: checking and downloading the files, as the launcher's download thread does it.
 public class DownloadTests
 {
-    static WorkTask_DownloadManifest Download(string payload, string installDir)
+    static WorkTask_DownloadManifest Run(string payload, string installDir)
     {
         WorkTask_DownloadManifest task = new WorkTask_DownloadManifest("file://" + payload + "/", installDir + "/", string.Empty);
         task.StartThread();
         while (!task.IsThreadDone()) Thread.Sleep(10);
+        return task;
+    }
+
+    static WorkTask_DownloadManifest Download(string payload, string installDir)
+    {
+        WorkTask_DownloadManifest task = Run(payload, installDir);
         Assert.Null(task.GetErrorMessages());
         Assert.True(task.success);
         return task;
@@ -57,6 +63,29 @@ public class DownloadTests
         Assert.Equal(File.ReadAllBytes(build + "/game.bin"), File.ReadAllBytes(old + "/game.bin"));
         Assert.Equal(same, File.ReadAllBytes(old + "/same.bin"));
         Assert.False(File.Exists(old + "/game.bin.TMP"));
+    }
+
+    [Fact]
+    public void AFailedRebuildKeepsTheInstalledFile()
+    {
+        string old = Site.NewFolder(), build = Site.NewFolder(), payload = Site.NewFolder();
+        byte[] oldGame = PayloadTests.Bytes(1, 3000);
+        File.WriteAllBytes(old + "/game.bin", oldGame);
+        File.WriteAllBytes(build + "/game.bin", PayloadTests.Join(PayloadTests.Bytes(3, 100), oldGame));
+        BuildPayload.Build(build, payload, old, 1024);
+        File.Delete(payload + "/game.bin.0000.dat");
+
+        Assert.False(Run(payload, old).success);
+        Assert.Equal(oldGame, File.ReadAllBytes(old + "/game.bin"));
+        Assert.False(File.Exists(old + "/game.bin.TMP"));
+
+        // The installed file changed after its chunks were found: a reused chunk no longer matches.
+        LauncherManifestEntry entry = PayloadTests.Load(payload + "/Manifest.json").GetEntry("game.bin");
+        WorkTask log = new WorkTask();
+        LauncherManifestTools.FindLocalChunks(entry, "file://" + payload + "/", old + "/", log);
+        entry.Chunks[0].LocalChunkOffset = 0;
+        Assert.False(LauncherManifestTools.DownloadFile(entry, "file://" + payload + "/", old + "/", log));
+        Assert.Equal(oldGame, File.ReadAllBytes(old + "/game.bin"));
     }
 
     [Fact]

@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.IO.Compression;
 using Xunit;
@@ -68,6 +70,45 @@ public class PayloadTests
         Assert.Equal(compressed, entry.CompressedSize);
         Assert.Empty(entry.Chunks[0].PreviousChunkLocations);
         Assert.Equal(1024 * 1024 - 100, entry.Chunks[1].PreviousChunkLocations[LauncherUtils.Checksum(oldGame) + oldGame.Length]);
+    }
+
+    [Fact]
+    public void ManifestAndJsonDataWriteWhatReadsBackTheSame()
+    {
+        string file = Site.NewFolder() + "/Manifest.json";
+        LauncherManifest written = new LauncherManifest { Datestamp = "20261214", ManifestDescription = "Tab\there, \"quoted\"\u0001" };
+        written.Content = new List<LauncherManifestEntry> { new LauncherManifestEntry { AssetName = "Data\\a \"b\".bin", Chunks = new List<LauncherManifestChunk>() } };
+        written.Write(file);
+
+        LauncherManifest read = Load(file);
+        Assert.Equal(written.ManifestDescription, read.ManifestDescription);
+        Assert.Equal(written.Content[0].AssetName, read.Content[0].AssetName);
+        Assert.DoesNotContain("\u0001", File.ReadAllText(file));
+
+        CultureInfo culture = CultureInfo.CurrentCulture;
+        CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+        try
+        {
+            Assert.Equal("[ 1.5 ]", new JSONParser().Parse("[1.5]").ToString());
+        }
+        finally
+        {
+            CultureInfo.CurrentCulture = culture;
+        }
+    }
+
+    [Fact]
+    public void JsonParserReadsSurrogatePairsAndExponentsAndRefusesBadNumbers()
+    {
+        JSONParser parser = new JSONParser();
+        JSONData data = parser.Parse("[\"\\ud83d\\ude00\", 1e3, 2.5E-1]");
+        Assert.Equal(string.Empty, parser.GetLastError());
+        Assert.Equal("\ud83d\ude00", data.Get(0).AsString());
+        Assert.Equal(1000, data.Get(1).AsDouble());
+        Assert.Equal(0.25, data.Get(2).AsDouble());
+
+        Assert.True(parser.Parse("{\"Offset\": -}").IsNull());
+        Assert.NotEqual(string.Empty, parser.GetLastError());
     }
 
     [Fact]

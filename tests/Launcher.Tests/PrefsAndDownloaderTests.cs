@@ -13,15 +13,16 @@ public class PrefsAndDownloaderTests
         string file = UnityEngine.Application.persistentDataPath + "/LauncherPrefs.txt";
         File.WriteAllText(file, "s\tName\tAda\ni\tRuns\t3\nf\tScale\t1.5\n");
 
-        Assert.Equal("Ada", PlayerPrefsEx.GetString("Name", "none"));
-        Assert.Equal(3, PlayerPrefsEx.GetInt("Runs", 0));
+        // Set and saved before anything was read: the values already in the file stay.
+        PlayerPrefsEx.SetString("Name", "Grace");
+        PlayerPrefsEx.Save();
+        Assert.Equal("s\tName\tGrace\ni\tRuns\t3\nf\tScale\t1.5\n", File.ReadAllText(file));
+
+        PlayerPrefsEx.SetInt("Runs", 4);
+        Assert.Equal("Grace", PlayerPrefsEx.GetString("Name", "none"));
+        Assert.Equal(4, PlayerPrefsEx.GetInt("Runs", 0));
         Assert.Equal(1.5f, PlayerPrefsEx.GetFloat("Scale", 0));
         Assert.Equal("none", PlayerPrefsEx.GetString("Missing", "none"));
-
-        PlayerPrefsEx.SetString("Name", "Grace");
-        PlayerPrefsEx.SetInt("Runs", 4);
-        PlayerPrefsEx.Save();
-        Assert.Equal("s\tName\tGrace\ni\tRuns\t4\nf\tScale\t1.5\n", File.ReadAllText(file));
     }
 
     static WWWDownloader Download(string url)
@@ -47,5 +48,7 @@ public class PrefsAndDownloaderTests
         Assert.True(missing.isError);
         Assert.Equal(string.Empty, missing.text);
         Assert.Contains("missing.txt", missing.error);
+
+        Assert.True(Download(string.Empty).isError);
     }
 }

@@ -57,11 +57,14 @@ public class ScreensTests
     public void PlayStartsTheGameWithItsArgumentsAndQuits()
     {
         Site site = new Site();
-        using (LauncherRun run = site.Start("-saveto", site.Games, "-passthru", "-windowed"))
+        string games = site.Home + "/my games";
+        Directory.CreateDirectory(games);
+        using (LauncherRun run = site.Start("-saveto", games, "-passthru", "-windowed"))
         {
             run.WaitFor("All done!");
             run.Type("Play Project: Gorgon");
-            run.WaitFor("Client started with: -saveto " + site.Games + " -windowed -screenshotdir " + site.Games + "/screenshots\n");
+            run.WaitFor("Client started with: -saveto " + games + " -windowed -screenshotdir " + games + "/screenshots\n");
+            run.WaitFor("Client argument: -saveto\nClient argument: " + games + "\n");
             run.Exited();
         }
     }
