@@ -65,12 +65,12 @@ public partial class LauncherManifestTools {
 		return chunkList;
 	}
 
-	public static void FindPreviousFileChunks(string curInDur, string oldInDir, LauncherManifestEntry entry, WorkTaskLog logTo) {
+	public static void FindPreviousFileChunks(string curInDir, string oldInDir, LauncherManifestEntry entry, WorkTaskLog logTo) {
 		if (!File.Exists (oldInDir + entry.AssetName)) {
 			return;
 		}
 
-		if (!File.Exists (curInDur + entry.AssetName)) {
+		if (!File.Exists (curInDir + entry.AssetName)) {
 			logTo.Error ("WTF? While getting prev-version info for " + entry.AssetName + ", noticed there is no current file! Can't map it to previous versions if it doesn't exist.", false);
 			return;
 		}
@@ -82,7 +82,7 @@ public partial class LauncherManifestTools {
 			return; // No need to check, it's the same as the current version!
 
 		using (MemoryStream fileOldMem = new MemoryStream (oldFileContents)) {
-			using (FileStream fileIn = File.OpenRead (curInDur + entry.AssetName)) {
+			using (FileStream fileIn = File.OpenRead (curInDir + entry.AssetName)) {
 
 				for (int i = 0; i < entry.Chunks.Count; i++) {
 					LauncherManifestChunk chunk = entry.Chunks [i];
@@ -90,7 +90,7 @@ public partial class LauncherManifestTools {
 
 					fileIn.Seek (chunk.Offset, SeekOrigin.Begin);
 					if (fileIn.Read (chunkBytes, 0, chunkBytes.Length) != chunkBytes.Length) {
-						logTo.Error ("Error reading chunk of " + curInDur + entry.AssetName + "! Could not read entire " + entry.UncompressedSize + " bytes of chunk #" + i + "!", false);
+						logTo.Error ("Error reading chunk of " + curInDir + entry.AssetName + "! Could not read entire " + entry.UncompressedSize + " bytes of chunk #" + i + "!", false);
 						return;
 					}
 
