@@ -420,24 +420,24 @@ public partial class LauncherManifestTools {
 	public static bool DownloadAll(List<LauncherManifestEntry> entries, string chunksBaseUrl, string outDir, WorkTaskLog logTo) {
 		logTo.SetTaskName ("Finding files that need downloading");
 		logTo.SetTaskStepSize (entries.Count);
-		long totalLocalChunkSize = 0;
+		long totalBytesToDownload = 0;
 		int totalDownloadFiles = 0;
 		foreach (LauncherManifestEntry entry in entries) {
 			long amt = FindLocalChunks (entry, chunksBaseUrl, outDir, logTo);
 			if (amt < 0) // error?
 				return false;
-			totalLocalChunkSize += amt;
+			totalBytesToDownload += amt;
 			if (!entry.isFullyAvailableLocally)
 				totalDownloadFiles++;
 			logTo.IncTaskStep (1);
 		}
 
-		if (totalLocalChunkSize == 0 && totalDownloadFiles == 0)
+		if (totalBytesToDownload == 0 && totalDownloadFiles == 0)
 			return true; // everything's up to date!
 
-		logTo.SetTaskStepSize (totalLocalChunkSize);
+		logTo.SetTaskStepSize (totalBytesToDownload);
 		foreach (LauncherManifestEntry entry in entries) {
-			logTo.SetTaskName ("Downloading " + totalDownloadFiles + " file" + (totalDownloadFiles == 1 ? string.Empty : "s") + " in " + LauncherUtils.GetFileSizeDescription (totalLocalChunkSize));
+			logTo.SetTaskName ("Downloading " + totalDownloadFiles + " file" + (totalDownloadFiles == 1 ? string.Empty : "s") + " in " + LauncherUtils.GetFileSizeDescription (totalBytesToDownload));
 
 			int attempts = 0;
 			bool success = false;
