@@ -74,16 +74,16 @@ public class LauncherManifest {
                     // location.
                     if (chunk.PreviousChunkLocations.Count > 0) {
                         sw.WriteLine("          ,\"OldVersions\": {");
-                        string[] ChunkNames = new string[chunk.PreviousChunkLocations.Count];
-                        chunk.PreviousChunkLocations.Keys.CopyTo(ChunkNames, 0);
+                        string[] OldFiles = new string[chunk.PreviousChunkLocations.Count];
+                        chunk.PreviousChunkLocations.Keys.CopyTo(OldFiles, 0);
                         // Sorting the keys makes the file identical for identical data, whatever
                         // order the dictionary enumerates in.
-                        System.Array.Sort(ChunkNames);
+                        System.Array.Sort(OldFiles);
                         bool first_file = true;
-                        foreach (string NextChunkName in ChunkNames) {
+                        foreach (string OldFile in OldFiles) {
                             // Each key is written as a JSON string and its location as a bare
                             // number, separated by leading commas.
-                            sw.WriteLine("              " + (first_file?"":",") + "\"" + NextChunkName + "\": " + chunk.PreviousChunkLocations[NextChunkName]);
+                            sw.WriteLine("              " + (first_file?"":",") + "\"" + OldFile + "\": " + chunk.PreviousChunkLocations[OldFile]);
                             first_file = false;
                         }
                         sw.WriteLine("          }");
