@@ -23,7 +23,7 @@ public class Logger : MonoBehaviour
     }
 
     // Hooking into Unity's logging
-    // Reference: http://answers.unity3d.com/ questions/125049/how-do-i-capture-unity-debuglog-output-to-a- file.html
+    // Reference: http://answers.unity3d.com/questions/125049/how-do-i-capture-unity-debuglog-output-to-a-file.html
     void OnEnable()
     {
         // Subscribed in OnEnable and removed in OnDisable so a disabled Logger stops capturing
