@@ -2,7 +2,7 @@ using System.IO;
 using System.Threading;
 using Xunit;
 
-// Job 3: checking and downloading the files, as the launcher's download thread does it.
+// Checking and downloading the files, as the launcher's download thread does it.
 public class DownloadTests
 {
     static WorkTask_DownloadManifest Run(string payload, string installDir)

@@ -5,7 +5,7 @@ using System.IO;
 using System.IO.Compression;
 using Xunit;
 
-// Jobs 10 and 11: building a payload and comparing two files.
+// Building a payload and comparing two files.
 public class PayloadTests
 {
     public static byte[] Bytes(int seed, int length)

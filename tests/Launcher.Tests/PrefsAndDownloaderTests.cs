@@ -3,7 +3,7 @@ using System.IO;
 using System.Threading;
 using Xunit;
 
-// Jobs 12 and 13: preferences in a text file, and a text downloaded on a thread.
+// Preferences in a text file, and a text downloaded on a thread.
 public class PrefsAndDownloaderTests
 {
     [Fact]

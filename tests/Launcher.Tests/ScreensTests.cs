@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-// Jobs 2, 4, 5, 7 and 8: the launcher's screens, driven as a user does.
+// The launcher's screens, driven as a user does.
 public class ScreensTests
 {
     const string Prompt = "Where should files be downloaded to?";

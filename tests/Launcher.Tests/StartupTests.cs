@@ -1,7 +1,7 @@
 using System.IO;
 using Xunit;
 
-// Jobs 1, 6 and 9: the start-up checks, the out-of-date launcher and logging.
+// The start-up checks, the out-of-date launcher and logging.
 public class StartupTests
 {
     [Fact]
