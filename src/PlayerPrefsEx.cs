@@ -38,6 +38,13 @@ public class PlayerPrefsEx {
 		}
 	}
 	
+	private static void LoadPrefsFileOnce() {
+		if (!isLoaded) {
+			LoadPrefsFile();
+			isLoaded = true;
+		}
+	}
+	
 	private static void ProcessPrefsLine(string line) {
 		string[] pieces = line.Split (new char[]{ '\t' });
 		if (pieces.Length < 3) {
@@ -96,11 +103,7 @@ public class PlayerPrefsEx {
 	
 	public static void SetString(string key, string val) {
 		if (IsUsingAlternateSaveFormat) {
-			if (!isLoaded) {
-				LoadPrefsFile();
-				isLoaded = true;
-			}
-			
+			LoadPrefsFileOnce();
 			if (!strings.ContainsKey(key) || strings[key] != val) {
 				strings[key] = val;
 				isDirty = true;
@@ -111,11 +114,7 @@ public class PlayerPrefsEx {
 	}
 	public static void SetInt(string key, int val) {
 		if (IsUsingAlternateSaveFormat) {
-			if (!isLoaded) {
-				LoadPrefsFile();
-				isLoaded = true;
-			}
-			
+			LoadPrefsFileOnce();
 			if (!ints.ContainsKey(key) || ints[key] != val) {
 				ints[key] = val;
 				isDirty = true;
@@ -126,11 +125,7 @@ public class PlayerPrefsEx {
 	}
 	public static void SetFloat(string key, float val) {
 		if (IsUsingAlternateSaveFormat) {
-			if (!isLoaded) {
-				LoadPrefsFile();
-				isLoaded = true;
-			}
-			
+			LoadPrefsFileOnce();
 			if (!floats.ContainsKey(key) || floats[key] != val) {
 				floats[key] = val;
 				isDirty = true;
@@ -141,11 +136,7 @@ public class PlayerPrefsEx {
 	}
 	public static string GetString(string key, string defval) {
 		if (IsUsingAlternateSaveFormat) {
-			if (!isLoaded) {
-				LoadPrefsFile();
-				isLoaded = true;
-			}
-			
+			LoadPrefsFileOnce();
 			if (strings.ContainsKey(key))
 				return strings[key];
 			return defval;
@@ -155,11 +146,7 @@ public class PlayerPrefsEx {
 	}
 	public static int GetInt(string key, int defval) {
 		if (IsUsingAlternateSaveFormat) {
-			if (!isLoaded) {
-				LoadPrefsFile();
-				isLoaded = true;
-			}
-			
+			LoadPrefsFileOnce();
 			if (ints.ContainsKey(key))
 				return ints[key];
 			return defval;
@@ -169,11 +156,7 @@ public class PlayerPrefsEx {
 	}
 	public static float GetFloat(string key, float defval) {
 		if (IsUsingAlternateSaveFormat) {
-			if (!isLoaded) {
-				LoadPrefsFile();
-				isLoaded = true;
-			}
-			
+			LoadPrefsFileOnce();
 			if (floats.ContainsKey(key))
 				return floats[key];
 			return defval;
