@@ -299,6 +299,14 @@ public partial class LauncherManifestTools {
 		return totalCountOfChunkBytesToDlInThisFile;
 	}
 
+	// puts the file that DownloadFile moved out of the way back in place of the half-built one
+	private static void PutBackOriginal(string localFilePath, string localFileTempPath) {
+		if (File.Exists (localFileTempPath)) {
+			File.Delete (localFilePath);
+			File.Move (localFileTempPath, localFilePath);
+		}
+	}
+
 	public static bool DownloadFile(LauncherManifestEntry manifestEntry, string chunksBaseUrl, string outDir, WorkTaskLog logTo) {
 		if (manifestEntry.isFullyAvailableLocally)
 			return true;
@@ -387,8 +395,7 @@ public partial class LauncherManifestTools {
 			}
 
 			if (!hasSucceeded) {
-				File.Delete (localFilePath);
-				File.Move(localFileTempPath, localFilePath);
+				PutBackOriginal (localFilePath, localFileTempPath);
 			} else {
 				File.Delete(localFileTempPath);
 			}
@@ -401,18 +408,12 @@ public partial class LauncherManifestTools {
 			errorText += " (status: " + e.Status.ToString () + ")";
 
 			logTo.Error ("Could not download " + manifestEntry.AssetName + ": " + errorText, IsRecoverableWebExceptionStatus (e.Status));
-			if (File.Exists (localFileTempPath)) {
-				File.Delete (localFilePath);
-				File.Move (localFileTempPath, localFilePath);
-			}
+			PutBackOriginal (localFilePath, localFileTempPath);
 			return false;
 		}
 		catch (Exception e) {
 			logTo.Error ("Could not download " + manifestEntry.AssetName + ": " + e.Message, false);
-			if (File.Exists (localFileTempPath)) {
-				File.Delete (localFilePath);
-				File.Move (localFileTempPath, localFilePath);
-			}
+			PutBackOriginal (localFilePath, localFileTempPath);
 			return false;
 		}
 	}
